@@ -1,4 +1,5 @@
 using FluentStorage;
+using FluentStorage.AWS.Blobs;
 using FluentStorage.Blobs;
 using Microsoft.Extensions.Options;
 
@@ -10,7 +11,7 @@ namespace Substantive.Infrastructure.BlobStorage;
 /// </summary>
 internal class AwsS3Storage : IPolycloudBlobStorage
 {
-    private readonly FluentStorage.Blobs.IBlobStorage blobStorage;
+    private readonly IAwsS3BlobStorage blobStorage;
     private readonly PolycloudBlobStorageOptions polycloudBlobStorageOptions;
 
     /// <summary>
@@ -90,6 +91,21 @@ internal class AwsS3Storage : IPolycloudBlobStorage
         }
     }
 
+    public async Task DeleteFolderIfExistsAsync(Uri relativeFolderPath, CancellationToken cancellationToken = default)
+    {
+        ListOptions listOptions = new()
+        {
+            FolderPath = UriUtils.JoinRelativeUri(polycloudBlobStorageOptions.AwsS3StorageOptions!.ContainerPath!, [relativeFolderPath]),
+        };
+
+        // Every entry listed directly under the folder is deleted, folders with all inside them.
+        var items = await blobStorage.ListAsync(listOptions, cancellationToken).ConfigureAwait(false);
+        if (items.Count != 0)
+        {
+            await blobStorage.DeleteAsync(items.Select(i => i.FullPath).ToArray(), cancellationToken).ConfigureAwait(false);
+        }
+    }
+
     /// <summary>
     /// Returns the full path of a new temp file, or an empty string when no stream is returned. The
     /// caller owns the temp file and must delete it.
@@ -121,6 +137,21 @@ internal class AwsS3Storage : IPolycloudBlobStorage
     public Task<Stream> DownloadBlobAsync(Uri relativeBlobPath, CancellationToken cancellationToken = default)
     {
         return blobStorage.OpenReadAsync(relativeBlobPath.ToString(), cancellationToken);
+    }
+
+    /// <summary>
+    /// Returns the blob's presigned download URL, or an empty relative Uri when the blob is missing.
+    /// </summary>
+    public async Task<Uri> GetBlobUrlWithAccessTokenAsync(Uri relativeBlobPath, CancellationToken cancellationToken = default)
+    {
+        var fullPath = UriUtils.JoinRelativeUri(polycloudBlobStorageOptions.AwsS3StorageOptions!.ContainerPath!, [relativeBlobPath]);
+
+        if (await blobStorage.ExistsAsync(fullPath, cancellationToken).ConfigureAwait(false))
+        {
+            return new Uri(await blobStorage.GetPresignedUrlAsync(fullPath, cancellationToken).ConfigureAwait(false));
+        }
+
+        return new Uri(string.Empty, UriKind.Relative);
     }
 
     public async Task<IReadOnlyCollection<Uri>> ListBlobsAsync(Uri relativeContainerPath, CancellationToken cancellationToken = default)
