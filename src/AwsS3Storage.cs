@@ -73,17 +73,17 @@ internal class AwsS3Storage : IPolycloudBlobStorage
 
     public async Task DeleteBlobIfExistsAsync(Uri relativeBlobPath, CancellationToken cancellationToken = default)
     {
-        // The path is used as given, not joined with ContainerPath, so callers pass the full path.
-        if (await blobStorage.ExistsAsync(relativeBlobPath.ToString(), cancellationToken).ConfigureAwait(false))
+        var fullPath = UriUtils.JoinRelativeUri(polycloudBlobStorageOptions.AwsS3StorageOptions!.ContainerPath!, [relativeBlobPath]);
+
+        if (await blobStorage.ExistsAsync(fullPath, cancellationToken).ConfigureAwait(false))
         {
-            await blobStorage.DeleteAsync([relativeBlobPath.ToString()], cancellationToken).ConfigureAwait(false); ;
+            await blobStorage.DeleteAsync([fullPath], cancellationToken).ConfigureAwait(false); ;
         }
     }
 
     public async Task DeleteContainerIfExistsAsync(Uri relativeContainerPath, CancellationToken cancellationToken = default)
     {
-        // The path is used as given here too, not joined with ContainerPath.
-        var fullPath = relativeContainerPath.ToString();
+        var fullPath = UriUtils.JoinRelativeUri(polycloudBlobStorageOptions.AwsS3StorageOptions!.ContainerPath!, [relativeContainerPath]);
 
         if (await blobStorage.ExistsAsync(fullPath, cancellationToken).ConfigureAwait(false))
         {
@@ -132,11 +132,11 @@ internal class AwsS3Storage : IPolycloudBlobStorage
     }
 
     /// <summary>
-    /// The path is used as given, and the caller disposes the returned stream.
+    /// The path is joined onto ContainerPath, and the caller disposes the returned stream.
     /// </summary>
     public Task<Stream> DownloadBlobAsync(Uri relativeBlobPath, CancellationToken cancellationToken = default)
     {
-        return blobStorage.OpenReadAsync(relativeBlobPath.ToString(), cancellationToken);
+        return blobStorage.OpenReadAsync(UriUtils.JoinRelativeUri(polycloudBlobStorageOptions.AwsS3StorageOptions!.ContainerPath!, [relativeBlobPath]), cancellationToken);
     }
 
     /// <summary>
@@ -156,10 +156,10 @@ internal class AwsS3Storage : IPolycloudBlobStorage
 
     public async Task<IReadOnlyCollection<Uri>> ListBlobsAsync(Uri relativeContainerPath, CancellationToken cancellationToken = default)
     {
-        // Lists under the given folder path only. It is not joined with ContainerPath.
+        // Lists under the folder path joined onto ContainerPath.
         ListOptions listOptions = new()
         {
-            FolderPath = relativeContainerPath.ToString(),
+            FolderPath = UriUtils.JoinRelativeUri(polycloudBlobStorageOptions.AwsS3StorageOptions!.ContainerPath!, [relativeContainerPath]),
         };
 
         var data = await blobStorage.ListFilesAsync(listOptions, cancellationToken).ConfigureAwait(false);
@@ -171,7 +171,7 @@ internal class AwsS3Storage : IPolycloudBlobStorage
     {
         ListOptions listOptions = new()
         {
-            FolderPath = relativeContainerPath.ToString(),
+            FolderPath = UriUtils.JoinRelativeUri(polycloudBlobStorageOptions.AwsS3StorageOptions!.ContainerPath!, [relativeContainerPath]),
         };
 
         // ListAsync returns folders as well as files, unlike ListFilesAsync.

@@ -51,9 +51,9 @@ internal class LocalBlobStorage : IPolycloudBlobStorage
     /// <inheritdoc/>
     public async Task<Uri> CreateContainerIfNotExistsAsync(Uri relativeContainerPath, CancellationToken cancellationToken = default)
     {
-        // The root path is joined onto the relative path as well, on top of the storage already
-        // being rooted at that same directory.
-        string fullPath = UriUtils.JoinRelativeUri(this.polycloudBlobStorageOptions.LocalStorageRootPath, relativeContainerPath);
+        // The storage is already rooted at LocalStorageRootPath, so it takes the caller's
+        // relative path as it is.
+        string fullPath = relativeContainerPath.ToString();
         bool exists = await this.blobStorage.ExistsAsync(fullPath, cancellationToken).ConfigureAwait(false);
         if (!exists)
         {
@@ -68,7 +68,7 @@ internal class LocalBlobStorage : IPolycloudBlobStorage
     /// <inheritdoc/>
     public async Task DeleteBlobIfExistsAsync(Uri relativeBlobPath, CancellationToken cancellationToken = default)
     {
-        string fullPath = UriUtils.JoinRelativeUri(this.polycloudBlobStorageOptions.LocalStorageRootPath, relativeBlobPath);
+        string fullPath = relativeBlobPath.ToString();
         bool exists = await this.blobStorage.ExistsAsync(fullPath, cancellationToken).ConfigureAwait(false);
         if (exists)
         {
@@ -79,7 +79,7 @@ internal class LocalBlobStorage : IPolycloudBlobStorage
     /// <inheritdoc/>
     public async Task DeleteContainerIfExistsAsync(Uri relativeContainerPath, CancellationToken cancellationToken = default)
     {
-        string fullPath = UriUtils.JoinRelativeUri(this.polycloudBlobStorageOptions.LocalStorageRootPath, relativeContainerPath);
+        string fullPath = relativeContainerPath.ToString();
         bool exists = await this.blobStorage.ExistsAsync(fullPath, cancellationToken).ConfigureAwait(false);
         if (exists)
         {
@@ -90,7 +90,7 @@ internal class LocalBlobStorage : IPolycloudBlobStorage
     /// <inheritdoc/>
     public async Task DeleteFolderIfExistsAsync(Uri relativeFolderPath, CancellationToken cancellationToken = default)
     {
-        string fullPath = UriUtils.JoinRelativeUri(this.polycloudBlobStorageOptions.LocalStorageRootPath, relativeFolderPath);
+        string fullPath = relativeFolderPath.ToString();
         ListOptions listOptions = new()
         {
             FolderPath = fullPath
@@ -109,7 +109,7 @@ internal class LocalBlobStorage : IPolycloudBlobStorage
     /// <inheritdoc/>
     public async Task<string> DownloadAndSaveToTempFileAsync(Uri relativeBlobPath, CancellationToken cancellationToken = default)
     {
-        string fullPath = UriUtils.JoinRelativeUri(this.polycloudBlobStorageOptions.LocalStorageRootPath, relativeBlobPath);
+        string fullPath = relativeBlobPath.ToString();
         // A null stream yields an empty string as the "not found" result instead of an exception.
         var stream = await this.blobStorage.OpenReadAsync(fullPath, cancellationToken).ConfigureAwait(false);
         if (stream != null)
@@ -132,7 +132,7 @@ internal class LocalBlobStorage : IPolycloudBlobStorage
     /// <inheritdoc/>
     public Task<Stream> DownloadBlobAsync(Uri relativeBlobPath, CancellationToken cancellationToken = default)
     {
-        string fullPath = UriUtils.JoinRelativeUri(this.polycloudBlobStorageOptions.LocalStorageRootPath, relativeBlobPath);
+        string fullPath = relativeBlobPath.ToString();
         // The caller owns the returned stream and must dispose it.
         return this.blobStorage.OpenReadAsync(fullPath, cancellationToken);
     }
@@ -150,7 +150,7 @@ internal class LocalBlobStorage : IPolycloudBlobStorage
     {
         ListOptions requestListOptions = new()
         {
-            FolderPath = UriUtils.JoinRelativeUri(this.polycloudBlobStorageOptions.LocalStorageRootPath, relativeContainerPath)
+            FolderPath = relativeContainerPath.ToString()
         };
 
         // Only files are listed here; ListContainersAndBlobsAsync also returns folder entries.
@@ -163,7 +163,7 @@ internal class LocalBlobStorage : IPolycloudBlobStorage
     {
         ListOptions listOptions = new()
         {
-            FolderPath = UriUtils.JoinRelativeUri(this.polycloudBlobStorageOptions.LocalStorageRootPath, relativeContainerPath)
+            FolderPath = relativeContainerPath.ToString()
         };
 
         var data = await this.blobStorage.ListAsync(listOptions, cancellationToken).ConfigureAwait(false);
@@ -173,8 +173,8 @@ internal class LocalBlobStorage : IPolycloudBlobStorage
     /// <inheritdoc/>
     public async Task<Uri> UploadBlobAsync(Uri relativeBlobPath, Stream uploadFileStream, CancellationToken cancellationToken = default)
     {
-        string fullPath = UriUtils.JoinRelativeUri(this.polycloudBlobStorageOptions.LocalStorageRootPath, relativeBlobPath);
-        await this.blobStorage.WriteAsync(fullPath, uploadFileStream, true, cancellationToken).ConfigureAwait(false);
+        string fullPath = relativeBlobPath.ToString();
+        await this.blobStorage.WriteAsync(fullPath, uploadFileStream, false, cancellationToken).ConfigureAwait(false);
 
         // The caller's relative path is returned unchanged, so results from both upload overloads
         // here can be passed back into this class as they are.
@@ -184,7 +184,7 @@ internal class LocalBlobStorage : IPolycloudBlobStorage
     /// <inheritdoc/>
     public async Task<Uri> UploadBlobAsync(Uri relativeBlobPath, string uploadLocalFilePath, CancellationToken cancellationToken = default)
     {
-        string fullPath = UriUtils.JoinRelativeUri(this.polycloudBlobStorageOptions.LocalStorageRootPath, relativeBlobPath);
+        string fullPath = relativeBlobPath.ToString();
         await this.blobStorage.WriteFileAsync(fullPath, uploadLocalFilePath, cancellationToken).ConfigureAwait(false);
 
         return relativeBlobPath;

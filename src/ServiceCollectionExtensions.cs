@@ -110,26 +110,26 @@ public static class ServiceCollectionExtensions
                 .Configure(storageOptions.ToAction())
                 .ValidateDataAnnotations(); // Ensure the options are validated when injected;
 
-        // The unkeyed implementations are created through their single-argument constructors,
-        // which read CurrentValue.
+        // The unkeyed implementations are created through their (name, monitor) constructors, so
+        // they read the options configured under optionName.
         switch (storageOptions?.StorageProvider)
         {
             case BlobStorageProvider.LocalStorage:
-                services.AddTransient<IPolycloudBlobStorage, LocalBlobStorage>();
+                services.AddTransient<IPolycloudBlobStorage>(sp => new LocalBlobStorage(optionName, sp.GetRequiredService<IOptionsMonitor<PolycloudBlobStorageOptions>>()));
                 break;
 
             case BlobStorageProvider.AzureBlobStorage:
-                services.AddTransient<IPolycloudBlobStorage, AzureBlobStorage>();
+                services.AddTransient<IPolycloudBlobStorage>(sp => new AzureBlobStorage(optionName, sp.GetRequiredService<IOptionsMonitor<PolycloudBlobStorageOptions>>()));
                 break;
 
             case BlobStorageProvider.AwsS3:
-                services.AddTransient<IPolycloudBlobStorage, AwsS3Storage>();
+                services.AddTransient<IPolycloudBlobStorage>(sp => new AwsS3Storage(optionName, sp.GetRequiredService<IOptionsMonitor<PolycloudBlobStorageOptions>>()));
                 break;
 
             // BlobStorageProvider.None and unknown values register local storage, matching the
             // keyed path.
             default:
-                services.AddTransient<IPolycloudBlobStorage, LocalBlobStorage>();
+                services.AddTransient<IPolycloudBlobStorage>(sp => new LocalBlobStorage(optionName, sp.GetRequiredService<IOptionsMonitor<PolycloudBlobStorageOptions>>()));
                 break;
         }
     }

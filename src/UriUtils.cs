@@ -5,8 +5,6 @@ namespace Substantive.Infrastructure.BlobStorage;
 /// </summary>
 internal static class UriUtils
 {
-    public static string JoinRelativeUri(string root, Uri path) => Join([root, path.ToString()]);
-
     public static string JoinRelativeUri(string containerName, Uri? containerPath, Uri path) => Join([containerName, containerPath?.ToString(), path.ToString()]);
 
     public static string JoinRelativeUri(Uri containerPath, IEnumerable<Uri> paths) => Join([containerPath.ToString(), .. paths.Select(p => p.ToString())]);
