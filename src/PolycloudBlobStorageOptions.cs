@@ -19,7 +19,7 @@ public class PolycloudBlobStorageOptions : IValidatableObject
     /// Range is inclusive: 1 to 1048576000 bytes, which is 1000 × 1048576 bytes. Zero and negative
     /// values fail.
     /// </summary>
-    [Range(1, 1048576000, ErrorMessage = "Misconfigured: UploadFileSizeLimitPerFileBytes cannot exceed 1GB per file.")]
+    [Range(typeof(long), "1", "1048576000", ErrorMessage = "Misconfigured: UploadFileSizeLimitPerFileBytes cannot exceed 1GB per file.")]
     public long UploadFileSizeLimitPerFileBytes { get; set; } = 1048576000;
 
     /// <summary>
