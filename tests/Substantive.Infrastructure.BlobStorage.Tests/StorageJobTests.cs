@@ -9,28 +9,30 @@ public class StorageJobTests
     private static readonly Uri Docs = new("docs", UriKind.Relative);
     private static readonly Uri BlobA = new("docs/a.txt", UriKind.Relative);
 
-    public static TheoryData<BlobStorageProvider, string> Providers => new()
+    public static TheoryData<BlobStorageProvider> Providers => [BlobStorageProvider.LocalStorage, BlobStorageProvider.AzureBlobStorage, BlobStorageProvider.AwsS3];
+
+    private static string Prefix(BlobStorageProvider provider) => provider switch
     {
-        { BlobStorageProvider.LocalStorage, string.Empty },
-        { BlobStorageProvider.AzureBlobStorage, "/box/files" },
-        { BlobStorageProvider.AwsS3, "/files" },
+        BlobStorageProvider.AzureBlobStorage => "/box/files",
+        BlobStorageProvider.AwsS3 => "/files",
+        _ => string.Empty,
     };
 
     [Theory]
     [MemberData(nameof(Providers))]
-    public async Task CreateContainerIfNotExists_CreatesItOnce(BlobStorageProvider provider, string prefix)
+    public async Task CreateContainerIfNotExists_CreatesItOnce(BlobStorageProvider provider)
     {
         var storage = await Storages.StartAsync(Storages.Options(provider));
 
         await storage.CreateContainerIfNotExistsAsync(Docs);
         await storage.CreateContainerIfNotExistsAsync(Docs);
 
-        Assert.Equal([prefix + "/docs"], (await storage.ListContainersAndBlobsAsync(Storages.Root)).Select(u => u.ToString()));
+        Assert.Equal([Prefix(provider) + "/docs"], (await storage.ListContainersAndBlobsAsync(Storages.Root)).Select(u => u.ToString()));
     }
 
     [Theory]
     [MemberData(nameof(Providers))]
-    public async Task UploadBlob_FromStreamAndFile_KeepsTheLastUpload(BlobStorageProvider provider, string prefix)
+    public async Task UploadBlob_FromStreamAndFile_KeepsTheLastUpload(BlobStorageProvider provider)
     {
         var storage = await Storages.StartAsync(Storages.Options(provider));
         string localFile = Path.GetTempFileName();
@@ -46,8 +48,9 @@ public class StorageJobTests
 
     [Theory]
     [MemberData(nameof(Providers))]
-    public async Task List_GivesBlobsOnly_OrFoldersAndBlobsDirectlyInside(BlobStorageProvider provider, string prefix)
+    public async Task List_GivesBlobsOnly_OrFoldersAndBlobsDirectlyInside(BlobStorageProvider provider)
     {
+        string prefix = Prefix(provider);
         var storage = await Storages.StartAsync(Storages.Options(provider));
         await Storages.UploadAsync(storage, "docs/a.txt", "a");
         await Storages.UploadAsync(storage, "docs/sub/b.txt", "b");
@@ -61,7 +64,7 @@ public class StorageJobTests
 
     [Theory]
     [MemberData(nameof(Providers))]
-    public async Task Download_AsStreamAndToTempFile_EmptyPathWhenMissing(BlobStorageProvider provider, string prefix)
+    public async Task Download_AsStreamAndToTempFile_EmptyPathWhenMissing(BlobStorageProvider provider)
     {
         var storage = await Storages.StartAsync(Storages.Options(provider));
         await Storages.UploadAsync(storage, "docs/a.txt", "hello");
@@ -75,8 +78,9 @@ public class StorageJobTests
 
     [Theory]
     [MemberData(nameof(Providers))]
-    public async Task Delete_BlobFolderAndContainer(BlobStorageProvider provider, string prefix)
+    public async Task Delete_BlobFolderAndContainer(BlobStorageProvider provider)
     {
+        string prefix = Prefix(provider);
         var storage = await Storages.StartAsync(Storages.Options(provider));
         await Storages.UploadAsync(storage, "docs/a.txt", "a");
         await Storages.UploadAsync(storage, "docs/b.txt", "b");
