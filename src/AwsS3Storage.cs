@@ -114,7 +114,7 @@ internal class AwsS3Storage : IPolycloudBlobStorage
     {
         var fullPath = UriUtils.JoinRelativeUri(polycloudBlobStorageOptions.AwsS3StorageOptions!.ContainerPath!, [relativeBlobPath]);
 
-        var blobReadStream = await blobStorage.OpenReadAsync(fullPath, cancellationToken).ConfigureAwait(false);
+        using var blobReadStream = await blobStorage.OpenReadAsync(fullPath, cancellationToken).ConfigureAwait(false);
 
         if (blobReadStream is not null)
         {

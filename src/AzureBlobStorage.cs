@@ -144,7 +144,7 @@ internal class AzureBlobStorage : IPolycloudBlobStorage
         string fullPath = UriUtils.JoinRelativeUri(this.polycloudBlobStorageOptions.AzureBlobStorageOptions.ContainerName, this.polycloudBlobStorageOptions.AzureBlobStorageOptions.ContainerPath, relativeBlobPath);
         // The stream is copied whole into a new temporary file; when no stream comes back the
         // result is an empty string rather than an exception.
-        var stream = await this.azureBlobStorage.OpenReadAsync(fullPath, cancellationToken).ConfigureAwait(false);
+        using var stream = await this.azureBlobStorage.OpenReadAsync(fullPath, cancellationToken).ConfigureAwait(false);
         if (stream != null)
         {
             string tempFilePath = FileUtils.CreateTempFile();
@@ -221,9 +221,9 @@ internal class AzureBlobStorage : IPolycloudBlobStorage
     public async Task<Uri> UploadBlobAsync(Uri relativeBlobPath, Stream uploadFileStream, CancellationToken cancellationToken = default)
     {
         string fullPath = UriUtils.JoinRelativeUri(this.polycloudBlobStorageOptions.AzureBlobStorageOptions.ContainerName, this.polycloudBlobStorageOptions.AzureBlobStorageOptions.ContainerPath, relativeBlobPath);
-        // The true argument is passed through to WriteAsync on every upload, and an existing blob
-        // at the same path is written over.
-        await this.azureBlobStorage.WriteAsync(fullPath, uploadFileStream, true, cancellationToken).ConfigureAwait(false);
+        // The false argument is passed through to WriteAsync as the append flag, so an existing
+        // blob at the same path is written over.
+        await this.azureBlobStorage.WriteAsync(fullPath, uploadFileStream, false, cancellationToken).ConfigureAwait(false);
 
         // The returned Uri carries the container name and container path prefix, not the path the
         // caller passed in.

@@ -111,7 +111,7 @@ internal class LocalBlobStorage : IPolycloudBlobStorage
     {
         string fullPath = relativeBlobPath.ToString();
         // A null stream yields an empty string as the "not found" result instead of an exception.
-        var stream = await this.blobStorage.OpenReadAsync(fullPath, cancellationToken).ConfigureAwait(false);
+        using var stream = await this.blobStorage.OpenReadAsync(fullPath, cancellationToken).ConfigureAwait(false);
         if (stream != null)
         {
             string tempFilePath = FileUtils.CreateTempFile();

@@ -27,7 +27,7 @@ public static class ServiceCollectionExtensions
             // Validation runs at host start, so a bad profile stops startup instead of failing on
             // first use.
             services.AddOptionsWithValidateOnStart<PolycloudBlobStorageOptions>(optionName)
-                    .Configure(profileOption.PolycloudBlobStorageOptions.ToAction())
+                    .Configure(profileOption.PolycloudBlobStorageOptions.ToAction() ?? (_ => { }))
                     .ValidateDataAnnotations();
 
             // The provider is read here, at registration time, so the implementation type for a

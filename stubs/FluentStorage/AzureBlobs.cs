@@ -24,14 +24,6 @@ public interface IAzureBlobStorage : IBlobStorage
 public class AzureDirectoryBlobStorage(BlobServiceClient serviceClient)
     : DirectoryBlobStorage(Path.Combine(Path.GetTempPath(), "FluentStorage.Azure", serviceClient.AccountName)), IAzureBlobStorage
 {
-    /// <summary>
-    /// Block blobs can't be appended to: every write replaces the blob.
-    /// </summary>
-    public override Task WriteAsync(string fullPath, Stream dataStream, bool append = false, CancellationToken cancellationToken = default)
-    {
-        return base.WriteAsync(fullPath, dataStream, false, cancellationToken);
-    }
-
     public Task<string> GetBlobSasAsync(string fullPath, CancellationToken cancellationToken = default)
     {
         string[] containerAndBlob = fullPath.Trim('/').Split('/', 2);

@@ -105,7 +105,7 @@ public class DirectoryBlobStorage(string rootPath) : IBlobStorage
         return File.Exists(localPath) ? new MemoryStream(await File.ReadAllBytesAsync(localPath, cancellationToken).ConfigureAwait(false)) : null;
     }
 
-    public virtual async Task WriteAsync(string fullPath, Stream dataStream, bool append = false, CancellationToken cancellationToken = default)
+    public async Task WriteAsync(string fullPath, Stream dataStream, bool append = false, CancellationToken cancellationToken = default)
     {
         string localPath = this.ToLocalPath(fullPath);
         Directory.CreateDirectory(Path.GetDirectoryName(localPath));

@@ -26,6 +26,7 @@ public class RegistrationTests
         [
             new() { Name = "local", PolycloudBlobStorageOptions = Storages.Options(BlobStorageProvider.LocalStorage) },
             new() { Name = "aws", PolycloudBlobStorageOptions = Storages.Options(BlobStorageProvider.AwsS3) },
+            new() { Name = "unset" },
         ];
         var host = await Storages.StartHostAsync(services => services.AddPolycloudBlobStorageProfiles(profiles.ToAction()));
 
