@@ -77,7 +77,7 @@ internal class AwsS3Storage : IPolycloudBlobStorage
 
         if (await blobStorage.ExistsAsync(fullPath, cancellationToken).ConfigureAwait(false))
         {
-            await blobStorage.DeleteAsync([fullPath], cancellationToken).ConfigureAwait(false); ;
+            await blobStorage.DeleteAsync([fullPath], cancellationToken).ConfigureAwait(false);
         }
     }
 

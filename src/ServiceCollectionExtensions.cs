@@ -33,7 +33,7 @@ public static class ServiceCollectionExtensions
             // The provider is read here, at registration time, so the implementation type for a
             // name is fixed once. A null profile options object or an unknown provider value falls
             // to the default arm.
-            var service =
+            _ =
                 profileOption.PolycloudBlobStorageOptions?.StorageProvider switch
                 {
                     BlobStorageProvider.LocalStorage => services.AddKeyedTransient<IPolycloudBlobStorage, LocalBlobStorage>(optionName, (sp, serviceKey) =>
