@@ -48,7 +48,7 @@ public class AwsS3StorageOptions : IValidatableObject
         {
             ContainerPath = new Uri(string.Empty, UriKind.Relative);
         }
-        else if (ContainerPath is not null && (!ContainerPath.IsWellFormedOriginalString() || ContainerPath.IsAbsoluteUri))
+        else if (!ContainerPath.IsWellFormedOriginalString() || ContainerPath.IsAbsoluteUri)
         {
             yield return new ValidationResult("Misconfigured: ContainerPath value has an invalid format.", [nameof(ContainerPath)]);
         }
